@@ -1,0 +1,25 @@
+using BelveNex.Utilities.UI.Attributes;
+using R = BelveNex.Resources.Triggers.Email.R;
+
+namespace BelveNex.Triggers.Email.Enums;
+/// <summary>
+/// Server protocol to use when receiving email.
+/// </summary>
+public enum GetEmailProtocol
+{
+    /// <summary>
+    /// Webdav Email Services
+    /// </summary>
+    [EnumMarkup(ResourceClass = typeof(R), Parameter = "webdav")]
+    Webdav = 2,
+    /// <summary>
+    /// Email Web Service
+    /// </summary>
+    [EnumMarkup(ResourceClass = typeof(R), Parameter = "ews")]
+    EWS = 3,
+    /// <summary>
+    /// Office 365 Email Service
+    /// </summary>
+    [EnumMarkup(ResourceClass = typeof(R), Parameter = "ewsonline")]
+    EWSOnline = 4
+}
