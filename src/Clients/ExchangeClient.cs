@@ -52,7 +52,7 @@ namespace BelveNex.Triggers.Email.Clients
 
             while (result == false)
             {
-                if(_emailConstruct.ProtocolType == GetEmailProtocol.Exchange_Online)
+                if(_emailConstruct.ProtocolType == GetEmailProtocol.EWSOnline)
                 {
                     Service = new ExchangeService()
                     {
@@ -63,7 +63,7 @@ namespace BelveNex.Triggers.Email.Clients
                     Service.HttpHeaders.Add("X-AnchorMailbox", _emailConstruct.EmailAddress);
                     Service.HttpHeaders.Add("X-PublicFolderMailbox", _emailConstruct.EmailAddress);
 
-                    if (_emailConstruct.ProxyType != ProxySettingsEnum.NoProxy)
+                    if (_emailConstruct.ProxyType != ProxyType.None)
                     {
                         WebProxy proxy = new WebProxy(_emailConstruct.Server, int.Parse(_emailConstruct.Port));
                         if (!string.IsNullOrEmpty(_emailConstruct.UserName) && !string.IsNullOrEmpty(_emailConstruct.Password))
@@ -169,7 +169,7 @@ namespace BelveNex.Triggers.Email.Clients
                     if (!string.IsNullOrWhiteSpace(_emailConstruct.UserAgent))
                         Service.UserAgent = _emailConstruct.UserAgent;
 
-                    if (_emailConstruct.ProxyType != ProxySettingsEnum.NoProxy)
+                    if (_emailConstruct.ProxyType != ProxyType.None)
                     {
                         WebProxy proxy = new WebProxy(_emailConstruct.Server, int.Parse(_emailConstruct.Port));
                         if (!string.IsNullOrEmpty(_emailConstruct.UserName) && !string.IsNullOrEmpty(_emailConstruct.Password))

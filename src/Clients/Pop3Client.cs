@@ -8,6 +8,7 @@ using System.Collections.Generic;
 using System.Linq;
 using BelveNex.Utilities.v11;
 using BelveNex.Triggers.Email.Utilities;
+using ProxyType = Rebex.Net.ProxyType;
 
 namespace BelveNex.Triggers.Email.Clients
 {
@@ -36,7 +37,7 @@ namespace BelveNex.Triggers.Email.Clients
                     tls.CertificateVerifier = new Verifier(_emailConstruct.IgnoreCertificate);
                     if (!string.IsNullOrEmpty(_emailConstruct.Certificate))
                     {
-                        tls.CertificateRequestHandler = new CustomRequestHandler(_emailConstruct.CertificatePath, _emailConstruct.Passphrase);
+                        tls.CertificateRequestHandler = new CustomRequestHandler(_emailConstruct.Certificate, _emailConstruct.Passphrase);
                     }
                     else
                     {

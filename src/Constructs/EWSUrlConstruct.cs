@@ -1,4 +1,5 @@
 using BelveNex.Constructs.v11;
+using BelveNex.Triggers.Email.Enums;
 using System;
 using System.Runtime.InteropServices;
 using System.Runtime.Serialization;

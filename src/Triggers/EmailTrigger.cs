@@ -9,7 +9,6 @@ using BelveNex.Utilities.v11;
 using Rebex.Mail;
 using BelveNex.Triggers.Email.Core;
 using BelveNex.Triggers.Email.Enums;
-using Rebex.Imap;
 using Rebex.Net;
 using Microsoft.Win32;
 

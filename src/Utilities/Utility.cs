@@ -41,13 +41,31 @@ namespace BelveNex.Triggers.Email.Utilities
                 if (urlArray.Length == 4)
                 {
                     // An unrecognised scheme falls back to HTTP.
-                    construct.Protocol = urlArray[0].StringToEnum(HttpProtocol.HTTP);
+                    construct.Protocol = urlArray[0].StringToEnum(HttpProtocol.Http);
                     construct.Server = urlArray[1];
                     construct.EmailAddress = urlArray[3];
                 }
             }
 
             return construct;
+        }
+
+        /// <summary>
+        /// Reads one filter of the EMAILFILTERS attribute: "FieldName|Operator|FieldValue". The value
+        /// comes last, so it may itself hold the separator.
+        /// </summary>
+        public static EmailFilter ToEmailFilter(this string amlString)
+        {
+            var parts = amlString.Split(new char[] { '|' }, 3);
+            return new EmailFilter { FieldName = parts[0], Operator = parts[1], FieldValue = parts[2] };
+        }
+
+        /// <summary>
+        /// Writes one filter for the EMAILFILTERS attribute; ToEmailFilter reads it back.
+        /// </summary>
+        public static string ToAmlString(this EmailFilter filter)
+        {
+            return string.Join("|", filter.FieldName, filter.Operator, filter.FieldValue);
         }
 
         #region Matching and Filtering utilities
