@@ -113,10 +113,10 @@ namespace Rebex.Net
         {
             switch (ProxyType)
             {
-                case ProxyType.Socks4: return new Socks4Client(Host, Port, Credentials);
-                case ProxyType.Socks4a: return new Socks4aClient(Host, Port, Credentials);
-                case ProxyType.Socks5: return new Socks5Client(Host, Port, Credentials);
-                case ProxyType.HttpConnect: return new HttpProxyClient(Host, Port, Credentials);
+                case ProxyType.Socks4: return Credentials == null ? new Socks4Client(Host, Port) : new Socks4Client(Host, Port, Credentials);
+                case ProxyType.Socks4a: return Credentials == null ? new Socks4aClient(Host, Port) : new Socks4aClient(Host, Port, Credentials);
+                case ProxyType.Socks5: return Credentials == null ? new Socks5Client(Host, Port) : new Socks5Client(Host, Port, Credentials);
+                case ProxyType.HttpConnect: return Credentials == null ? new HttpProxyClient(Host, Port) : new HttpProxyClient(Host, Port, Credentials);
                 default: return null;
             }
         }
