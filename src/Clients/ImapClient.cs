@@ -190,7 +190,7 @@ namespace BelveNex.Triggers.Email.Clients
                     case EmailFilterEnum.Date: // Date
                         DateTime dt = DateTime.Parse(criterion.FieldValue, CultureInfo.InvariantCulture).Date; // grab date (ignore time)
                         if (compareOperator == CompareOperator.Less) parameters.Add(ImapSearchParameter.Arrived(dt.AddYears(-25), dt.AddDays(-1)));
-                        else if (compareOperator == CompareOperator.GreaterOrEqual) parameters.Add(ImapSearchParameter.Arrived(dt.AddYears(-25), dt));
+                        else if (compareOperator == CompareOperator.LessOrEqual) parameters.Add(ImapSearchParameter.Arrived(dt.AddYears(-25), dt));
 
                         if (compareOperator == CompareOperator.Equal) parameters.Add(ImapSearchParameter.Arrived(dt));
                         else if (compareOperator == CompareOperator.GreaterOrEqual) parameters.Add(ImapSearchParameter.Arrived(dt.Date, dt.AddYears(25)));
