@@ -40,6 +40,7 @@ mail_gid = dovecot
 mail_location = maildir:~/Maildir
 disable_plaintext_auth = no
 auth_mechanisms = plain login
+auth_failure_delay = 0
 ssl = yes
 ssl_cert = <$root/server.pem
 ssl_key = <$root/server.key
