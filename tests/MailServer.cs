@@ -66,12 +66,5 @@ namespace BelveNex.Triggers.Email.Tests
             message.Body = builder.ToMessageBody();
             return message;
         }
-
-        public static void Deliver(string folder, MimeMessage message, DateTime arrived)
-        {
-            string path = Path.Combine(folder, Guid.NewGuid().ToString("N") + ".eml");
-            message.WriteTo(path);
-            File.SetLastWriteTime(path, arrived);
-        }
     }
 }
