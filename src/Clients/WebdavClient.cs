@@ -76,7 +76,8 @@ namespace BelveNex.Triggers.Email.Clients
         public List<IDictionary<string, object>> GetAllMessages(List<EmailFilter> emailFilters)
         {
             // Only properties listed here can be read from the records; GetAllMessages reads
-            // MessageID, FromEmail, To and Subject.
+            // MessageID, FromEmail, To and Subject, and the attachment filters read
+            // AttachmentFileName, Size and ChildCount.
             List<PropertyName> propertyNames = new List<PropertyName>();
             propertyNames.Add(ItemProperty.ContentClass);
             propertyNames.Add(MapiProperty.PR_TRANSPORT_MESSAGE_HEADERS);
@@ -89,6 +90,9 @@ namespace BelveNex.Triggers.Email.Clients
             propertyNames.Add(ItemProperty.Body);
             propertyNames.Add(MessageProperty.HasAttachment);
             propertyNames.Add(ItemProperty.Read);
+            propertyNames.Add(MessageProperty.AttachmentFileName);
+            propertyNames.Add(ItemProperty.Size);
+            propertyNames.Add(ItemProperty.ChildCount);
 
             List<IDictionary<string, object>> emailList = new List<IDictionary<string, object>>();
 
