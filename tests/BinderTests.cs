@@ -78,6 +78,25 @@ namespace BelveNex.Triggers.Email.Tests
         }
 
         [Fact]
+        public void AnImapTriggerKeepsPortSecurityAuthTypeAndCertificate()
+        {
+            var binder = Binder(GetEmailProtocol.Imap);
+            binder.Port = "993";
+            binder.Security = Security.Implicit;
+            binder.AuthType = "Plain";
+            binder.Certificate = "/certs/client.pfx";
+            binder.Passphrase = "pfx-pass";
+            XElement saved = Save(binder);
+            Assert.DoesNotContain("pfx-pass", saved.ToString());
+
+            var loaded = Load(saved.ToString());
+            Assert.Equal(GetEmailProtocol.Imap, loaded.ProtocolType);
+            Assert.Equal(new[] { "993", "Plain", "/certs/client.pfx", "pfx-pass" }, new[] { loaded.Port, loaded.AuthType, loaded.Certificate, loaded.Passphrase });
+            Assert.Equal(Security.Implicit, loaded.Security);
+            Assert.Equal("s3cret-pass", loaded.Password);
+        }
+
+        [Fact]
         public void OnlineSecretsRoundTripEncrypted()
         {
             var binder = Binder(GetEmailProtocol.EWSOnline);

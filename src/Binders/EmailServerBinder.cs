@@ -571,6 +571,8 @@ public class EmailServerBinder : GenericBinder
         HasMailBoxURL = aml.Has(PMailBoxURL);
         Impersonate = aml.GetBooleanDefault(PImpersonate, false);
         IgnoreCertificate = aml.GetBooleanDefault(PIgnoreServerCert, false);
+        Certificate = aml.GetStringDefault(PCertificate, string.Empty);
+        if (aml.Has(PPassphrase)) Passphrase = Decrypt(aml.GetStringDefault(PPassphrase, string.Empty));
         // Each protocol stores a different set of attributes, so only the branch that matches
         // ProtocolType is read.
         if (ProtocolType == GetEmailProtocol.Webdav)
@@ -703,6 +705,15 @@ public class EmailServerBinder : GenericBinder
         {
             //General
             aml.SetStringDefault(PEmailAddress, EmailAddress, string.Empty);
+            // IMAP and POP3 also store what Load reads for every protocol.
+            if (ProtocolType == GetEmailProtocol.Imap || ProtocolType == GetEmailProtocol.Pop3)
+            {
+                aml.SetStringDefault(PPort, Port, DPop3Port);
+                aml.SetEnumDefault(PSecurity, Security, Security.None);
+                aml.SetStringDefault(PAuthType, AuthType, DAuthType);
+                aml.SetStringDefault(PCertificate, Certificate, string.Empty);
+                aml.SetStringDefault(PPassphrase, Encrypt(Passphrase), string.Empty);
+            }
             //Auto Discover
             aml.SetBooleanDefault(PAutoDiscover, AutoDiscover, false);
             // With autodiscovery on, the scheme and server are not written, because the server is

@@ -8,6 +8,16 @@ namespace BelveNex.Triggers.Email.Enums;
 public enum GetEmailProtocol
 {
     /// <summary>
+    /// The Post Office Protocol (POP3)
+    /// </summary>
+    [EnumMarkup(ResourceClass = typeof(R), Parameter = "pop3")]
+    Pop3 = 0,
+    /// <summary>
+    /// The Internet Message Access Protocol (IMAP)
+    /// </summary>
+    [EnumMarkup(ResourceClass = typeof(R), Parameter = "imap")]
+    Imap = 1,
+    /// <summary>
     /// Webdav Email Services
     /// </summary>
     [EnumMarkup(ResourceClass = typeof(R), Parameter = "webdav")]

@@ -1,0 +1,68 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using BelveNex.Constructs.v11;
+using BelveNex.Triggers.Email.Clients;
+using BelveNex.Triggers.Email.Enums;
+
+namespace BelveNex.Triggers.Email.Core;
+
+/// <summary>
+/// The trigger's runtime: each Poll returns the mail that arrived since the last successful poll
+/// (at first, since the watcher was made) and that meets the trigger's filters.
+/// </summary>
+public class EmailWatcher
+{
+    /// <summary>The LastChecked filter's format, as ExchangeClient parses it.</summary>
+    private const string DateFormat = "MM/dd/yyyy hh:mm:ss.fff tt";
+    private readonly EmailTriggerConstruct _construct;
+
+    public EmailWatcher(EmailTriggerConstruct construct)
+    {
+        _construct = construct;
+        LastChecked = DateTime.Now;
+    }
+
+    /// <summary>Mail that arrived after this time is new.</summary>
+    public DateTime LastChecked { get; private set; }
+
+    /// <summary>
+    /// Connects with the client for the trigger's protocol, gets the new messages that meet the
+    /// filters, and disconnects.
+    /// </summary>
+    public List<IDictionary<string, object>> Poll()
+    {
+        DateTime started = DateTime.Now;
+        var filters = (_construct.EmailFilters ?? Enumerable.Empty<EmailFilter>()).ToList();
+        filters.Add(new EmailFilter { FieldName = "LastChecked", Operator = CompareOperator.Greater.ToString(), FieldValue = LastChecked.ToString(DateFormat, CultureInfo.InvariantCulture) });
+        IGetEmail client = CreateClient();
+        client.Connect();
+        List<IDictionary<string, object>> messages;
+        try
+        {
+            messages = client.GetAllMessages(filters);
+        }
+        finally
+        {
+            client.Disconnect();
+        }
+        LastChecked = started;
+        return messages;
+    }
+
+    private IGetEmail CreateClient()
+    {
+        switch (_construct.ProtocolType)
+        {
+            case GetEmailProtocol.Pop3:
+                return new Pop3Client(_construct);
+            case GetEmailProtocol.Imap:
+                return new ImapClient(_construct);
+            case GetEmailProtocol.Webdav:
+                return new WebdavClient(_construct);
+            default:
+                return new ExchangeClient(_construct);
+        }
+    }
+}
