@@ -250,6 +250,8 @@ namespace Microsoft.Exchange.WebServices.Data
 
         public string Address { get; }
         public string Name { get; }
+
+        public override string ToString() => Address;
     }
 
     public class EmailAddressCollection : List<EmailAddress>
