@@ -1,12 +1,15 @@
 #!/usr/bin/env bash
 # Starts the servers the tests talk to, on this machine only: Dovecot (IMAP 10143, IMAPS 10993,
-# POP3 10110, POP3S 10995 on 127.0.0.1; the same ports on 127.0.0.2 demand a client certificate)
-# and tinyproxy (127.0.0.1:18888, CONNECT to the Dovecot ports). Users, maildirs and certificates
-# are made anew under $MAIL_TEST_ROOT; each user's password is "pass-<user>".
+# POP3 10110, POP3S 10995 on 127.0.0.1; the same ports on 127.0.0.2 demand a client certificate),
+# tinyproxy (127.0.0.1:18888, CONNECT to the Dovecot ports) and, once built, the sign-in stand-in
+# (127.0.0.1:18443, client "example-client" with secret "example-secret"). Users, maildirs and
+# certificates are made anew under $MAIL_TEST_ROOT; each user's password is "pass-<user>".
 set -euo pipefail
 root=${MAIL_TEST_ROOT:-/tmp/belvenex-mail}
-[ -f "$root/base/master.pid" ] && kill "$(cat "$root/base/master.pid")" 2>/dev/null && sleep 1
-[ -f "$root/tinyproxy.pid" ] && kill "$(cat "$root/tinyproxy.pid")" 2>/dev/null || true
+here=$(cd "$(dirname "$0")" && pwd)
+for pid in base/master.pid tinyproxy.pid signin.pid; do
+  [ -f "$root/$pid" ] && kill "$(cat "$root/$pid")" 2>/dev/null && sleep 0.5 || true
+done
 rm -rf "$root"; mkdir -p "$root/base" "$root/state" "$root/mail"
 cd "$root"
 
@@ -15,6 +18,13 @@ ssl req -x509 -newkey rsa:2048 -nodes -days 30 -subj /CN=localhost -addext subje
 ssl req -x509 -newkey rsa:2048 -nodes -days 30 -subj "/CN=Test Client CA" -keyout ca.key -out ca.pem
 ssl req -newkey rsa:2048 -nodes -subj /CN=cert -keyout client.key -out client.csr
 ssl x509 -req -in client.csr -CA ca.pem -CAkey ca.key -CAcreateserial -days 30 -out client.pem
+# The sign-in stand-in's certificate for login.microsoftonline.com, under a CA that Mono trusts in the tests' home.
+ssl req -x509 -newkey rsa:2048 -nodes -days 30 -subj "/CN=Sign-in Test CA" -keyout signin-ca.key -out signin-ca.pem
+ssl req -newkey rsa:2048 -nodes -subj /CN=login.microsoftonline.com -keyout signin.key -out signin.csr
+printf 'subjectAltName=DNS:login.microsoftonline.com\nextendedKeyUsage=serverAuth\n' > signin.ext
+ssl x509 -req -in signin.csr -CA signin-ca.pem -CAkey signin-ca.key -CAcreateserial -days 30 -extfile signin.ext -out signin.pem
+ssl pkcs12 -export -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1 -in signin.pem -inkey signin.key -passout pass:signin -out signin.pfx
+mkdir -p home; HOME="$root/home" cert-sync --quiet --user signin-ca.pem
 ssl pkcs12 -export -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1 -in client.pem -inkey client.key -passout pass:pfx-pass -out client.pfx
 
 for user in imap pop3 tls cert proxy filters watcher example; do
@@ -91,6 +101,9 @@ ConnectPort 10110
 ConnectPort 10995
 CONF
 tinyproxy -c "$root/tinyproxy.conf"
-for port in 10143 10993 10110 10995 18888; do
+dotnet build "$here/../stubs/SignIn/SignIn.csproj" >/dev/null
+mono "$here/../stubs/SignIn/bin/Debug/net48/SignIn.exe" 18443 signin.pfx signin example-client example-secret > signin.log 2>&1 &
+echo $! > signin.pid
+for port in 10143 10993 10110 10995 18888 18443; do
   for _ in $(seq 50); do (exec 3<>/dev/tcp/127.0.0.1/$port) 2>/dev/null && break; sleep 0.1; done
 done
