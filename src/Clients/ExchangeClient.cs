@@ -65,10 +65,10 @@ namespace BelveNex.Triggers.Email.Clients
 
                     if (_emailConstruct.ProxyType != ProxyType.None)
                     {
-                        WebProxy proxy = new WebProxy(_emailConstruct.Server, int.Parse(_emailConstruct.Port));
-                        if (!string.IsNullOrEmpty(_emailConstruct.UserName) && !string.IsNullOrEmpty(_emailConstruct.Password))
+                        WebProxy proxy = new WebProxy(_emailConstruct.ProxyServer, int.Parse(_emailConstruct.ProxyPort));
+                        if (!string.IsNullOrEmpty(_emailConstruct.ProxyUserName) && !string.IsNullOrEmpty(_emailConstruct.ProxyPassword))
                         {
-                            proxy.Credentials = new NetworkCredential(_emailConstruct.UserName, _emailConstruct.Password);
+                            proxy.Credentials = new NetworkCredential(_emailConstruct.ProxyUserName, _emailConstruct.ProxyPassword);
                         }
                         Service.WebProxy = proxy;
                     }
@@ -171,10 +171,10 @@ namespace BelveNex.Triggers.Email.Clients
 
                     if (_emailConstruct.ProxyType != ProxyType.None)
                     {
-                        WebProxy proxy = new WebProxy(_emailConstruct.Server, int.Parse(_emailConstruct.Port));
-                        if (!string.IsNullOrEmpty(_emailConstruct.UserName) && !string.IsNullOrEmpty(_emailConstruct.Password))
+                        WebProxy proxy = new WebProxy(_emailConstruct.ProxyServer, int.Parse(_emailConstruct.ProxyPort));
+                        if (!string.IsNullOrEmpty(_emailConstruct.ProxyUserName) && !string.IsNullOrEmpty(_emailConstruct.ProxyPassword))
                         {
-                            proxy.Credentials = new NetworkCredential(_emailConstruct.UserName, _emailConstruct.Password);
+                            proxy.Credentials = new NetworkCredential(_emailConstruct.ProxyUserName, _emailConstruct.ProxyPassword);
                         }
                         Service.WebProxy = proxy;
                     }
