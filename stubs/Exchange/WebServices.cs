@@ -42,26 +42,24 @@ namespace Microsoft.Exchange.WebServices.Data
         Calendar, Contacts, Notes, Journal, Tasks, VoiceMail, RecoverableItems
     }
 
+    /// <summary>How the service signs in; the stand-in's store takes any.</summary>
     public abstract class ExchangeCredentials { }
 
     public class WebCredentials : ExchangeCredentials
     {
-        public WebCredentials(string userName, string password) : this(userName, password, null) { }
-        public WebCredentials(string userName, string password, string domain) { Credentials = new NetworkCredential(userName, password, domain); }
-        public NetworkCredential Credentials { get; }
+        public WebCredentials(string userName, string password) { }
+        public WebCredentials(string userName, string password, string domain) { }
     }
 
     public class OAuthCredentials : ExchangeCredentials
     {
-        public OAuthCredentials(string token) { Token = token; }
-        public string Token { get; }
+        public OAuthCredentials(string token) { }
     }
 
+    /// <summary>The mailbox to act as; the stand-in's store is the service URL's mailbox.</summary>
     public class ImpersonatedUserId
     {
-        public ImpersonatedUserId(ConnectingIdType idType, string id) { IdType = idType; Id = id; }
-        public ConnectingIdType IdType { get; }
-        public string Id { get; }
+        public ImpersonatedUserId(ConnectingIdType idType, string id) { }
     }
 
     public class ExchangeServerInfo
@@ -328,10 +326,9 @@ namespace Microsoft.Exchange.WebServices.Data
 
     public class ExchangeService
     {
-        public ExchangeService() : this(ExchangeVersion.Exchange2013) { }
-        public ExchangeService(ExchangeVersion requestedServerVersion) { RequestedServerVersion = requestedServerVersion; }
+        public ExchangeService() { }
+        public ExchangeService(ExchangeVersion requestedServerVersion) { }
 
-        public ExchangeVersion RequestedServerVersion { get; }
         public Uri Url { get; set; }
         public ExchangeCredentials Credentials { get; set; }
         public bool UseDefaultCredentials { get; set; }
