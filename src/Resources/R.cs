@@ -20,6 +20,22 @@ namespace BelveNex.Resources.Triggers.Email
 
         public static string ErrorAutoDiscoveryFailed1 => "Autodiscovery could not find the Exchange Web Services URL for the mailbox.";
 
+        public static string EnumLabelNoSecurity => "No security";
+
+        public static string EnumLabelDoesNotMatter => "Does not matter";
+
+        public static string EnumLabelDefault1 => "Default";
+
+        public static string EnumLabelProxyNone => "No proxy";
+
+        public static string EnumLabelProxySocks4 => "SOCKS4";
+
+        public static string EnumLabelProxySocks4a => "SOCKS4a";
+
+        public static string EnumLabelProxySocks5 => "SOCKS5";
+
+        public static string EnumLabelProxyHttp => "HTTP";
+
         public static Icon EmailTriggerIcon => new Icon(typeof(R).Assembly.GetManifestResourceStream("BelveNex.Resources.Triggers.Email.EmailTrigger.ico"));
     }
 }
