@@ -59,7 +59,7 @@ namespace BelveNex.Triggers.Email.Tests
             construct.Password = "wrong";
             IGetEmail client = Client(imap, construct);
             client.Connect();
-            Assert.ThrowsAny<Exception>(() => client.GetAllMessages(new List<EmailFilter>()));
+            Assert.Contains("not connected", Assert.ThrowsAny<Exception>(() => client.GetAllMessages(new List<EmailFilter>())).Message);
         }
 
         [Theory]
