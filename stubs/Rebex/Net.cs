@@ -304,6 +304,9 @@ namespace Rebex.Net
     {
         private IMailFolder _folder;
 
+        /// <summary>The folder that a listing reads; before any folder is selected on a closed session, the Inbox getter fails with "not connected".</summary>
+        private IMailFolder Folder => _folder ?? Client.Inbox;
+
         public Imap() : base(new MailKit.Net.Imap.ImapClient()) { }
 
         public ImapSettings Settings { get; } = new ImapSettings();
@@ -319,10 +322,10 @@ namespace Rebex.Net
             _folder.Open(FolderAccess.ReadWrite);
         });
 
-        public ImapMessageCollection GetMessageList(ImapListFields fields) => Run(() => ToCollection(_folder.Fetch(0, -1, MessageSummaryItems.UniqueId)));
+        public ImapMessageCollection GetMessageList(ImapListFields fields) => Run(() => ToCollection(Folder.Fetch(0, -1, MessageSummaryItems.UniqueId)));
 
         public ImapMessageCollection Search(ImapListFields fields, ImapSearchParameter parameter) =>
-            Run(() => ToCollection(_folder.Fetch(_folder.Search(parameter.Query), MessageSummaryItems.UniqueId)));
+            Run(() => ToCollection(Folder.Fetch(Folder.Search(parameter.Query), MessageSummaryItems.UniqueId)));
 
         public ImapMessageInfo GetMessageInfo(int sequenceNumber, ImapListFields fields) => Run(() =>
         {
