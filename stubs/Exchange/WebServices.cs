@@ -5,13 +5,13 @@
 // fails as an unreachable server would. Autodiscovery finds $EXCHANGE_STANDIN_ROOT/<domain> of the
 // address and reports the version written in its "version" file (15.0 without one).
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
+using BelveNex.StandIns;
 using MimeKit;
 
 namespace Microsoft.Exchange.WebServices.Data
@@ -134,8 +134,7 @@ namespace Microsoft.Exchange.WebServices.Data
             internal override bool Matches(ServiceObject item)
             {
                 object actual = _property.Read(item);
-                return _accept(actual is string text ? string.Compare(text, Convert.ToString(_value, CultureInfo.InvariantCulture), StringComparison.OrdinalIgnoreCase)
-                    : Comparer.Default.Compare(actual, _value));
+                return _accept(MailStore.Compare(actual, _value));
             }
         }
 
@@ -302,13 +301,7 @@ namespace Microsoft.Exchange.WebServices.Data
                 DateTimeSent = mime.Date.LocalDateTime
             };
             foreach (MimePart part in mime.Attachments.OfType<MimePart>())
-            {
-                using (var stream = new MemoryStream())
-                {
-                    part.Content.DecodeTo(stream);
-                    message.Attachments.Add(new Attachment { Name = part.FileName, Size = (int)stream.Length });
-                }
-            }
+                message.Attachments.Add(new Attachment { Name = part.FileName, Size = (int)MailStore.DecodedLength(part) });
             return message;
         }
     }
@@ -339,15 +332,10 @@ namespace Microsoft.Exchange.WebServices.Data
         public TimeZoneInfo TimeZone => TimeZoneInfo.Local;
         public ExchangeServerInfo ServerInfo { get; private set; }
 
-        private static string StoreRoot => Environment.GetEnvironmentVariable("EXCHANGE_STANDIN_ROOT") ?? string.Empty;
-
         /// <summary>The store folder at a path below this service's mailbox; no mailbox is an unreachable server.</summary>
         internal string Directory(string path)
         {
-            string mailbox = Path.Combine(StoreRoot, Url.Host);
-            if (!System.IO.Directory.Exists(mailbox))
-                throw new WebException("Unable to connect to the remote server", WebExceptionStatus.ConnectFailure);
-            string folder = Path.Combine(mailbox, path);
+            string folder = Path.Combine(MailStore.Mailbox(Url.Host), path);
             if (!System.IO.Directory.Exists(folder))
                 throw new InvalidOperationException("The specified folder could not be found in the store.");
             return folder;
@@ -356,7 +344,7 @@ namespace Microsoft.Exchange.WebServices.Data
         public void AutodiscoverUrl(string emailAddress, Func<string, bool> validateRedirectionUrlCallback)
         {
             string domain = emailAddress.Substring(emailAddress.IndexOf('@') + 1);
-            string mailbox = Path.Combine(StoreRoot, domain);
+            string mailbox = Path.Combine(MailStore.Root, domain);
             if (domain.Length == 0 || !System.IO.Directory.Exists(mailbox))
                 throw new Exception("The Autodiscover service couldn't be located.");
             string versionFile = Path.Combine(mailbox, "version");

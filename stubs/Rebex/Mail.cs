@@ -2,8 +2,8 @@
 // attachments and inline resources, over MimeKit's MimeMessage.
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
+using BelveNex.StandIns;
 using MimeKit;
 
 namespace Rebex.Mail
@@ -36,14 +36,7 @@ namespace Rebex.Mail
         public string DisplayName => _part.ContentType.Name ?? FileName;
 
         /// <summary>The decoded length of the content in bytes.</summary>
-        public long GetContentLength()
-        {
-            using (var stream = new MemoryStream())
-            {
-                _part.Content.DecodeTo(stream);
-                return stream.Length;
-            }
-        }
+        public long GetContentLength() => MailStore.DecodedLength(_part);
     }
 
     public class MailMessage

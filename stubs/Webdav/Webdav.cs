@@ -12,6 +12,7 @@ using System.Linq;
 using System.Net;
 using Independentsoft.Webdav.Exchange.Properties;
 using Independentsoft.Webdav.Exchange.Sql;
+using BelveNex.StandIns;
 using MimeKit;
 
 namespace Independentsoft.Webdav.Exchange
@@ -107,9 +108,7 @@ namespace Independentsoft.Webdav.Exchange
         private static string MailboxFolder(string url)
         {
             var uri = new Uri(url);
-            string mailbox = Path.Combine(Environment.GetEnvironmentVariable("EXCHANGE_STANDIN_ROOT") ?? string.Empty, uri.Host);
-            if (!Directory.Exists(mailbox))
-                throw new WebException("Unable to connect to the remote server", WebExceptionStatus.ConnectFailure);
+            string mailbox = MailStore.Mailbox(uri.Host);
             string folder = Path.Combine(new[] { mailbox }.Concat(uri.Segments.Skip(3).Select(s => Uri.UnescapeDataString(s.Trim('/')))).ToArray());
             if (!Directory.Exists(folder))
                 throw new WebException("The remote server returned an error: (404) Not Found.", WebExceptionStatus.ProtocolError);
@@ -187,8 +186,7 @@ namespace Independentsoft.Webdav.Exchange.Sql
         internal virtual bool Matches(Dictionary<string, object> values)
         {
             values.TryGetValue(_property.Name, out object actual);
-            int order = actual is string text ? string.Compare(text, Convert.ToString(_value, CultureInfo.InvariantCulture), StringComparison.OrdinalIgnoreCase)
-                : System.Collections.Comparer.Default.Compare(actual, _value);
+            int order = MailStore.Compare(actual, _value);
             switch (_operator)
             {
                 case Operator.Greater: return order > 0;
