@@ -21,9 +21,10 @@ namespace BelveNex.Triggers.Email.Tests
             var watcher = new EmailWatcher(construct);
 
             Thread.Sleep(1100);
-            MailServer.Deliver("watcher", "New one", DateTime.Now);
+            MailServer.Deliver("watcher", "New one", DateTime.Now.AddMinutes(1));
             MailServer.Deliver("watcher", "Other", DateTime.Now);
             Assert.Equal("New one", Assert.Single(watcher.Poll())["Subject"]);
+            Assert.Empty(watcher.Poll());
             Assert.Empty(watcher.Poll());
         }
     }
