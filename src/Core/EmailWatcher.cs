@@ -10,13 +10,16 @@ namespace BelveNex.Triggers.Email.Core;
 
 /// <summary>
 /// The trigger's runtime: each Poll returns the mail that arrived since the last successful poll
-/// (at first, since the watcher was made) and that meets the trigger's filters.
+/// (at first, since the watcher was made) and that meets the trigger's filters, leaving out what the
+/// last poll returned.
 /// </summary>
 public class EmailWatcher
 {
     /// <summary>The LastChecked filter's format, as ExchangeClient parses it.</summary>
     private const string DateFormat = "MM/dd/yyyy hh:mm:ss.fff tt";
     private readonly EmailTriggerConstruct _construct;
+    /// <summary>The "SequenceNumber" values of the messages that the client returned on the last poll.</summary>
+    private HashSet<object> _lastReturned = new HashSet<object>();
 
     public EmailWatcher(EmailTriggerConstruct construct)
     {
@@ -48,7 +51,9 @@ public class EmailWatcher
             client.Disconnect();
         }
         LastChecked = started;
-        return messages;
+        var unseen = messages.Where(message => !_lastReturned.Contains(message["SequenceNumber"])).ToList();
+        _lastReturned = new HashSet<object>(messages.Select(message => message["SequenceNumber"]));
+        return unseen;
     }
 
     private IGetEmail CreateClient()
