@@ -57,6 +57,7 @@ namespace BelveNex.Triggers.Email.Tests
             binder.ProxyPort = "8888";
             binder.ProxyUserName = "proxyuser";
             binder.ProxyPassword = "proxy-pass";
+            binder.Timeout = protocol == GetEmailProtocol.Webdav ? "60" : "100";
             XElement saved = Save(binder);
             Assert.DoesNotContain("s3cret-pass", saved.ToString());
             Assert.DoesNotContain("proxy-pass", saved.ToString());
@@ -68,6 +69,7 @@ namespace BelveNex.Triggers.Email.Tests
             Assert.Equal("mail.example.test", loaded.Server);
             Assert.Equal("s3cret-pass", loaded.Password);
             Assert.Equal("Inbox/Reports", loaded.CurrentFolder);
+            Assert.Equal(binder.Timeout, loaded.Timeout);
             Assert.Equal(30, loaded.PollingInterval);
             Assert.Equal(EmailFilterType.Sent, loaded.EmailFilterType);
             Assert.Equal(new[] { "Subject|Contains|a|b", "From|Equal|" }, new[] { loaded.EmailFilters[0].ToAmlString(), loaded.EmailFilters[1].ToAmlString() });

@@ -688,7 +688,7 @@ public class EmailServerBinder : GenericBinder
             // When the timeout equals 100, it is left out. The Webdav branch of Load restores 100
             // when the attribute is absent.
             if (!Timeout.Equals(DExchangeTimeout, StringComparison.InvariantCultureIgnoreCase))
-                aml.SetStringDefault(PTimeout, Timeout, DTimeout);
+                aml.SetStringDefault(PTimeout, Timeout, DExchangeTimeout);
         }
         else if (ProtocolType == GetEmailProtocol.EWSOnline)
         {
@@ -749,8 +749,9 @@ public class EmailServerBinder : GenericBinder
             //Mail Exchange
             if (!CurrentFolder.Equals(DCurrentFolder, StringComparison.InvariantCultureIgnoreCase))
                 aml.SetString(PCurrentFolder, CurrentFolder, false);
-            // When the timeout equals 100, it is not written.
-            if (!Timeout.Equals(DExchangeTimeout, StringComparison.InvariantCultureIgnoreCase))
+            // When the timeout equals 60, it is not written. Load restores 60 when the attribute is
+            // absent.
+            if (!Timeout.Equals(DTimeout, StringComparison.InvariantCultureIgnoreCase))
                 aml.SetString(PTimeout, Timeout, false);
         }
         //Proxy
