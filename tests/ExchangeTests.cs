@@ -27,9 +27,9 @@ namespace BelveNex.Triggers.Email.Tests
         static ExchangeTests()
         {
             string inbox = ExchangeStore.Folder("ews-filters.example.test");
-            ExchangeStore.Put(inbox, "Invoice 1", new DateTime(2026, 1, 10, 9, 30, 0), cc: "carol@example.test", body: "pay now", attachments: ("report.pdf", 3000));
+            ExchangeStore.Put(inbox, "Invoice 1", new DateTime(2026, 1, 10, 9, 30, 0), cc: "carol@example.test, dan@example.test", body: "pay now", attachments: ("report.pdf", 3000));
             ExchangeStore.Put(inbox, "Hello", new DateTime(2026, 1, 12, 15, 0, 0), from: "dave@example.test", body: "hi there");
-            ExchangeStore.Put(inbox, "Invoice 2", new DateTime(2026, 1, 15, 11, 0, 0), to: "erin@example.test", body: "second", attachments: new[] { ("a.txt", 100), ("b.csv", 1500) });
+            ExchangeStore.Put(inbox, "Invoice 2", new DateTime(2026, 1, 15, 11, 0, 0), to: "erin@example.test, frank@example.test", body: "second", attachments: new[] { ("a.txt", 100), ("b.csv", 1500) });
         }
 
         [Fact]
@@ -68,6 +68,8 @@ namespace BelveNex.Triggers.Email.Tests
         [InlineData("Subject", "Contains", "invoice", "Invoice 2,Invoice 1")]
         [InlineData("Date", "Equal", "01/12/2026", "Hello")]
         [InlineData("Date", "NotEqual", "01/12/2026", "Invoice 2,Invoice 1")]
+        [InlineData("Date", "Greater", "01/12/2026", "Invoice 2")]
+        [InlineData("Date", "LessOrEqual", "01/12/2026", "Hello,Invoice 1")]
         [InlineData("Time", "Greater", "01/12/2026 12:00:00", "Invoice 2,Hello")]
         [InlineData("LastChecked", "Greater", "01/12/2026 04:00:00.000 PM", "Invoice 2")]
         [InlineData("AttachmentName", "Equal", "report.pdf", "Invoice 1")]
@@ -77,7 +79,11 @@ namespace BelveNex.Triggers.Email.Tests
         [InlineData("From", "Equal", "dave@example.test", "Hello")]
         [InlineData("From", "NotContains", "alice", "Hello")]
         [InlineData("To", "Contains", "erin", "Invoice 2")]
+        [InlineData("To", "NotContains", "erin", "Hello,Invoice 1")]
+        [InlineData("To", "NotEqual", "erin@example.test", "Hello,Invoice 1")]
         [InlineData("CC", "Contains", "carol", "Invoice 1")]
+        [InlineData("CC", "NotContains", "carol", "Invoice 2,Hello")]
+        [InlineData("CC", "NotEqual", "carol@example.test", "Invoice 2,Hello")]
         [InlineData("Body", "Contains", "second", "Invoice 2")]
         public void AFilterSelectsItsMessages(string field, string op, string value, string expected)
         {
@@ -154,8 +160,11 @@ namespace BelveNex.Triggers.Email.Tests
         [InlineData("Subject", "NotEqual", "Hello", "Invoice 1,Invoice 2")]
         [InlineData("From", "Contains", "dave", "Hello")]
         [InlineData("To", "NotContains", "bob", "Invoice 2")]
-        [InlineData("Date", "Greater", "01/12/2026", "Hello,Invoice 2")]
+        [InlineData("Date", "Equal", "01/12/2026", "Hello")]
+        [InlineData("Date", "NotEqual", "01/12/2026", "Invoice 1,Invoice 2")]
+        [InlineData("Date", "Greater", "01/12/2026", "Invoice 2")]
         [InlineData("Date", "Less", "01/12/2026", "Invoice 1")]
+        [InlineData("Date", "LessOrEqual", "01/12/2026", "Hello,Invoice 1")]
         [InlineData("LastChecked", "Greater", "01/12/2026 16:00:00", "Invoice 2")]
         [InlineData("AttachmentExtension", "Equal", "pdf", "Invoice 1")]
         [InlineData("AttachmentSize", "GreaterOrEqual", "4000", "Invoice 1")]

@@ -53,13 +53,11 @@ namespace BelveNex.Triggers.Email.Tests
         [Theory]
         [InlineData(true)]
         [InlineData(false)]
-        public void AWrongPasswordDisconnectsAndTheFetchFails(bool imap)
+        public void AWrongPasswordFailsTheConnect(bool imap)
         {
             var construct = MailServer.Construct(imap ? "imap" : "pop3", imap ? 10143 : 10110);
             construct.Password = "wrong";
-            IGetEmail client = Client(imap, construct);
-            client.Connect();
-            Assert.Contains("not connected", Assert.ThrowsAny<Exception>(() => client.GetAllMessages(new List<EmailFilter>())).Message);
+            Assert.IsType(imap ? typeof(Rebex.Net.ImapException) : typeof(Rebex.Net.Pop3Exception), Assert.ThrowsAny<Exception>(() => Client(imap, construct).Connect()));
         }
 
         [Theory]
@@ -85,9 +83,7 @@ namespace BelveNex.Triggers.Email.Tests
             MailServer.Deliver("cert", "Signed", DateTime.Now.AddHours(-1));
             var construct = MailServer.Construct("cert", 10993, Security.Implicit, "127.0.0.2");
             construct.IgnoreCertificate = true;
-            var without = new ImapClient(construct);
-            without.Connect();
-            Assert.ThrowsAny<Exception>(() => without.GetAllMessages(new List<EmailFilter>()));
+            Assert.ThrowsAny<Exception>(() => new ImapClient(construct).Connect());
 
             construct.Certificate = System.IO.Path.Combine(MailServer.Root, "client.pfx");
             construct.Passphrase = "pfx-pass";

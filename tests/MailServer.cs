@@ -58,8 +58,8 @@ namespace BelveNex.Triggers.Email.Tests
         {
             var message = new MimeMessage { Subject = subject, Date = new DateTimeOffset(date) };
             message.From.Add(MailboxAddress.Parse(from));
-            message.To.Add(MailboxAddress.Parse(to));
-            if (cc != null) message.Cc.Add(MailboxAddress.Parse(cc));
+            message.To.AddRange(InternetAddressList.Parse(to));
+            if (cc != null) message.Cc.AddRange(InternetAddressList.Parse(cc));
             var builder = new BodyBuilder { TextBody = body };
             foreach (var (name, size) in attachments)
                 builder.Attachments.Add(name, new byte[size]);

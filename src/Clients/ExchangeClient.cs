@@ -229,7 +229,7 @@ namespace BelveNex.Triggers.Email.Clients
                 RequestedBodyType = BodyType.Text
             };
 
-            var propertySetNoAttachments = new PropertySet(propertyCollectionBase.ToArray())
+            var propertySetNoAttachments = new PropertySet(propertyCollectionBase.Where(p => p != ItemSchema.Attachments).ToArray())
             {
                 RequestedBodyType = BodyType.Text
             };
@@ -367,6 +367,10 @@ namespace BelveNex.Triggers.Email.Clients
             }
             catch
             {
+                // Only a manually built endpoint has another source to try, autodiscovery; any
+                // other endpoint that fails ends Connect with the service's error.
+                if (_ConnectionSource != ConnectionSource.ManualConstruction)
+                    throw;
                 return false;
             }
         }
@@ -432,7 +436,7 @@ namespace BelveNex.Triggers.Email.Clients
                         if (message.ToRecipients.Count == 0)
                             isMatch &= !string.IsNullOrWhiteSpace(value);
                         else
-                            isMatch &= message.ToRecipients.Any(x =>
+                            isMatch &= message.ToRecipients.All(x =>
                                            !x.Address.ToLower().Contains(value.ToLower()) &&
                                            !x.Name.ToLower().Contains(value.ToLower()));
                         break;
@@ -445,7 +449,7 @@ namespace BelveNex.Triggers.Email.Clients
                         if (message.ToRecipients.Count == 0)
                             isMatch &= !string.IsNullOrWhiteSpace(value);
                         else
-                            isMatch &= message.ToRecipients.Any(x =>
+                            isMatch &= message.ToRecipients.All(x =>
                                            !x.Address.Equals(value) &&
                                            !x.Name.Equals(value));
                         break;
@@ -477,7 +481,7 @@ namespace BelveNex.Triggers.Email.Clients
                         if (message.CcRecipients.Count == 0)
                             isMatch &= !string.IsNullOrWhiteSpace(value);
                         else
-                            isMatch &= message.CcRecipients.Any(x =>
+                            isMatch &= message.CcRecipients.All(x =>
                                            !x.Address.ToLower().Contains(value.ToLower()) &&
                                            !x.Name.ToLower().Contains(value.ToLower()));
                         break;
@@ -490,7 +494,7 @@ namespace BelveNex.Triggers.Email.Clients
                         if (message.CcRecipients.Count == 0)
                             isMatch &= !string.IsNullOrWhiteSpace(value);
                         else
-                            isMatch &= message.CcRecipients.Any(x =>
+                            isMatch &= message.CcRecipients.All(x =>
                                            !x.Address.Equals(value) &&
                                            !x.Name.Equals(value));
                         break;
@@ -586,12 +590,13 @@ namespace BelveNex.Triggers.Email.Clients
             }
 
             //start at 1 because we took care of the root above
+            var startFolderId = folderId;
             for (var i = 0; i < folders.Length - 1; i++)
             {
                 var folderToFind = folders[i + 1];
                 folderId = GetChildFolderId(folderId, folderToFind);
                 if (folderId == null)
-                    return wellKnownFolderName; // just give up and go to the start folder then.
+                    return startFolderId; // just give up and go to the start folder then.
             }
 
             return folderId;
@@ -614,7 +619,7 @@ namespace BelveNex.Triggers.Email.Clients
 
             view.PropertySet.Add(FolderSchema.DisplayName);
             view.Traversal = FolderTraversal.Shallow;
-            var searchFilter = new SearchFilter.ContainsSubstring(FolderSchema.DisplayName, child);
+            var searchFilter = new SearchFilter.IsEqualTo(FolderSchema.DisplayName, child);
             var response = Service.FindFolders(parent, searchFilter, view);
             return response.Folders.Select(myFolder => myFolder.Id).FirstOrDefault();
         }
@@ -650,6 +655,11 @@ namespace BelveNex.Triggers.Email.Clients
                             NotEqualPropFilter.Add(new SearchFilter.IsLessThan(m_DateToScan, Date));
                             NotEqualPropFilter.Add(new SearchFilter.IsGreaterThanOrEqualTo(m_DateToScan, Date.AddDays(1)));
                             propFilters.Add(new SearchFilter.SearchFilterCollection(LogicalOperator.Or, NotEqualPropFilter.ToArray()));
+                        }
+                        else if (Operator == CompareOperator.Greater || Operator == CompareOperator.LessOrEqual)
+                        {
+                            // After the day starts at the next midnight, and up to the day ends there.
+                            propFilters.Add(GetBaseSearchFilter(m_DateToScan, Operator == CompareOperator.Greater ? CompareOperator.GreaterOrEqual : CompareOperator.Less, Date.AddDays(1)));
                         }
                         else
                         {

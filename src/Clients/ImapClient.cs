@@ -79,6 +79,7 @@ namespace BelveNex.Triggers.Email.Clients
                 if (ex is ImapException e && e.Status == ImapExceptionStatus.ProtocolError)
                 {
                     _imap.Disconnect();
+                    throw;
                 }
                 else
                 {

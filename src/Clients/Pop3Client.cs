@@ -72,6 +72,7 @@ namespace BelveNex.Triggers.Email.Clients
                 if (ex is Pop3Exception e && e.Status == Pop3ExceptionStatus.ProtocolError)
                 {
                     _pop3.Disconnect();
+                    throw;
                 }
                 else
                 {

@@ -171,10 +171,27 @@ namespace BelveNex.Triggers.Email.Clients
                             ConstructBaseWhere(where, ItemProperty.Body, cmpOperator, emailFilter.FieldValue);
                             break;
                         case EmailFilterEnum.Date:
-                            // Only the calendar day is compared: 14:30 on a given day becomes
-                            // 00:00 that day, so Equal matches only items received exactly at
-                            // midnight.
-                            ConstructBaseWhere(where, MessageProperty.DateReceived, cmpOperator, DateTime.Parse(emailFilter.FieldValue, CultureInfo.InvariantCulture).Date);
+                            // Only the calendar day is compared: the value's time is dropped, and
+                            // the day runs from its midnight up to the next one.
+                            DateTime day = DateTime.Parse(emailFilter.FieldValue, CultureInfo.InvariantCulture).Date;
+                            if (cmpOperator == CompareOperator.Equal)
+                            {
+                                ConstructBaseWhere(where, MessageProperty.DateReceived, CompareOperator.GreaterOrEqual, day);
+                                ConstructBaseWhere(where, MessageProperty.DateReceived, CompareOperator.Less, day.AddDays(1));
+                            }
+                            else if (cmpOperator == CompareOperator.NotEqual)
+                            {
+                                where.Add(LogicalOperator.And);
+                                where.Add(" ( ");
+                                where.Add(new Condition(MessageProperty.DateReceived, Operator.Less, day));
+                                where.Add(LogicalOperator.Or);
+                                where.Add(new Condition(MessageProperty.DateReceived, Operator.GreaterOrEqual, day.AddDays(1)));
+                                where.Add(" ) ");
+                            }
+                            else if (cmpOperator == CompareOperator.Greater || cmpOperator == CompareOperator.LessOrEqual)
+                                ConstructBaseWhere(where, MessageProperty.DateReceived, cmpOperator == CompareOperator.Greater ? CompareOperator.GreaterOrEqual : CompareOperator.Less, day.AddDays(1));
+                            else
+                                ConstructBaseWhere(where, MessageProperty.DateReceived, cmpOperator, day);
                             break;
                         case EmailFilterEnum.Time:
                             // Time keeps the full date and time from the value.
