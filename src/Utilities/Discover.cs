@@ -57,8 +57,9 @@ namespace BelveNex.Triggers.Email.Utilities
     {
         /// <summary>
         /// Finds the EWS address and Exchange version for the construct's mailbox through
-        /// Autodiscover and saves them under the current user's registry key. All exceptions are
-        /// swallowed, so the caller must read ExternalEWSUrl to find out whether discovery worked.
+        /// Autodiscover and saves them under the current user's registry key. Only the failure to
+        /// locate the Autodiscover service is swallowed, so the caller must read ExternalEWSUrl to find
+        /// out whether discovery worked; any other failure is thrown.
         /// </summary>
         public static void AutoDiscoverEWSUrl(EmailConstruct emailConstruct)
         {
@@ -143,6 +144,7 @@ namespace BelveNex.Triggers.Email.Utilities
                 {
                     return;
                 }
+                throw;
             }
         }
 
