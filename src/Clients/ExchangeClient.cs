@@ -288,7 +288,7 @@ namespace BelveNex.Triggers.Email.Clients
                         message = EmailMessage.Bind(Service, item.Id, propertySetNoAttachments);
                     }
 
-                    if (Utility.IsEmailMessageMatchAttachements(message, emailFilters) &&
+                    if (Utility.IsEmailMessageMatchAttachments(message, emailFilters) &&
                             IsEmailMessageMatchFrom(message, emailFilters) &&
                             IsEmailMessageMatchTo(message, emailFilters) &&
                             IsEmailMessageMatchCC(message, emailFilters) &&
@@ -689,26 +689,26 @@ namespace BelveNex.Triggers.Email.Clients
         }
 
 
-        private static SearchFilter GetBaseSearchFilter(PropertyDefinition propDefination, CompareOperator cmpOperator, object value)
+        private static SearchFilter GetBaseSearchFilter(PropertyDefinition propertyDefinition, CompareOperator cmpOperator, object value)
         {
             switch (cmpOperator)
             {
                 case CompareOperator.Equal:
-                    return new SearchFilter.IsEqualTo(propDefination, value);
+                    return new SearchFilter.IsEqualTo(propertyDefinition, value);
                 case CompareOperator.NotEqual:
-                    return new SearchFilter.IsNotEqualTo(propDefination, value);
+                    return new SearchFilter.IsNotEqualTo(propertyDefinition, value);
                 case CompareOperator.Contains:
-                    return new SearchFilter.ContainsSubstring(propDefination, value.ToString(), ContainmentMode.Substring, ComparisonMode.IgnoreCase);
+                    return new SearchFilter.ContainsSubstring(propertyDefinition, value.ToString(), ContainmentMode.Substring, ComparisonMode.IgnoreCase);
                 case CompareOperator.NotContains:
-                    return new SearchFilter.Not(new SearchFilter.ContainsSubstring(propDefination, value.ToString(), ContainmentMode.Substring, ComparisonMode.IgnoreCase));
+                    return new SearchFilter.Not(new SearchFilter.ContainsSubstring(propertyDefinition, value.ToString(), ContainmentMode.Substring, ComparisonMode.IgnoreCase));
                 case CompareOperator.Greater:
-                    return new SearchFilter.IsGreaterThan(propDefination, value);
+                    return new SearchFilter.IsGreaterThan(propertyDefinition, value);
                 case CompareOperator.GreaterOrEqual:
-                    return new SearchFilter.IsGreaterThanOrEqualTo(propDefination, value);
+                    return new SearchFilter.IsGreaterThanOrEqualTo(propertyDefinition, value);
                 case CompareOperator.Less:
-                    return new SearchFilter.IsLessThan(propDefination, value);
+                    return new SearchFilter.IsLessThan(propertyDefinition, value);
                 case CompareOperator.LessOrEqual:
-                    return new SearchFilter.IsLessThanOrEqualTo(propDefination, value);
+                    return new SearchFilter.IsLessThanOrEqualTo(propertyDefinition, value);
                 default:
                     return null;
             }

@@ -116,7 +116,7 @@ namespace BelveNex.Triggers.Email.Clients
 
                 if (containsFilterAttachment && mailMessage.Attachments.Count == 0)
                     continue;//exclude messages with no Attachment.
-                bool match = Utility.IsMailMessageMatchAllCrietaria(mailMessage, emailFilters);
+                bool match = Utility.IsMailMessageMatchAllCriteria(mailMessage, emailFilters);
                 if (match) //add emails/notifications that match the filter...
                 {
                     Dictionary<string, object> qdVar = new Dictionary<string, object>();

@@ -106,7 +106,7 @@ namespace BelveNex.Triggers.Email.Clients
             {
                 // The query can only prefilter attachments, so each record is checked again
                 // against all filters and dropped if it fails.
-                bool isValid = Utility.IsSearchResultMatchAttachements(record, emailFilters);
+                bool isValid = Utility.IsSearchResultMatchAttachments(record, emailFilters);
                 if (isValid)
                 {
                     IDictionary<string, object> searchResultProperty = new Dictionary<string, object>();

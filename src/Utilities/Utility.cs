@@ -163,7 +163,7 @@ namespace BelveNex.Triggers.Email.Utilities
         /// Applies every filter with AND logic and stops at the first one that fails. An empty
         /// filter list matches. Unknown field or operator names throw from Enum.Parse.
         /// </summary>
-        public static bool IsMailMessageMatchAllCrietaria(MailMessage message, List<EmailFilter> emailFilters)
+        public static bool IsMailMessageMatchAllCriteria(MailMessage message, List<EmailFilter> emailFilters)
         {
             bool isMatching = true;
             foreach (EmailFilter filter in emailFilters)
@@ -236,7 +236,7 @@ namespace BelveNex.Triggers.Email.Utilities
         /// Only attachment filters are applied here. Other field names are parsed but have no
         /// effect. A LastChecked filter is skipped.
         /// </summary>
-        public static bool IsEmailMessageMatchAttachements(EmailMessage message, List<EmailFilter> emailFilters)
+        public static bool IsEmailMessageMatchAttachments(EmailMessage message, List<EmailFilter> emailFilters)
         {
             bool isMatching = true;
             foreach (EmailFilter filter in emailFilters.Where(f => f.FieldName != "LastChecked"))
@@ -271,7 +271,7 @@ namespace BelveNex.Triggers.Email.Utilities
         /// WebDAV, so the size is the item's size in the units the property reports, not KB. There
         /// is no AttachmentName case here.
         /// </summary>
-        public static bool IsSearchResultMatchAttachements(SearchResultRecord message, List<EmailFilter> emailFilters)
+        public static bool IsSearchResultMatchAttachments(SearchResultRecord message, List<EmailFilter> emailFilters)
         {
             bool isMatching = true;
             foreach (EmailFilter filter in emailFilters.Where(f => f.FieldName != "LastChecked"))
