@@ -119,12 +119,12 @@ namespace BelveNex.Triggers.Email.Clients
                 bool match = Utility.IsMailMessageMatchAllCriteria(mailMessage, emailFilters);
                 if (match) //add emails/notifications that match the filter...
                 {
-                    Dictionary<string, object> qdVar = new Dictionary<string, object>();
-                    qdVar.Add("SequenceNumber", messageInfo.SequenceNumber);
-                    qdVar.Add(EmailFilterEnum.From.ToString(), mailMessage.From);
-                    qdVar.Add(EmailFilterEnum.To.ToString(), mailMessage.To);
-                    qdVar.Add(EmailFilterEnum.Subject.ToString(), mailMessage.Subject);
-                    retval.Add(qdVar);
+                    Dictionary<string, object> messageValues = new Dictionary<string, object>();
+                    messageValues.Add("SequenceNumber", messageInfo.SequenceNumber);
+                    messageValues.Add(EmailFilterEnum.From.ToString(), mailMessage.From);
+                    messageValues.Add(EmailFilterEnum.To.ToString(), mailMessage.To);
+                    messageValues.Add(EmailFilterEnum.Subject.ToString(), mailMessage.Subject);
+                    retval.Add(messageValues);
                 }
             }
             return retval;

@@ -126,8 +126,8 @@ namespace BelveNex.Triggers.Email.Utilities
                     {
                         belvenexKey = Registry.CurrentUser.OpenSubKey(@"Software\Belvenex\Belvenex 2022\Triggers\EmailTrigger", true) ??
                             Registry.CurrentUser.CreateSubKey(@"Software\Belvenex\Belvenex 2022\Triggers\EmailTrigger", RegistryKeyPermissionCheck.ReadWriteSubTree);
-                        var emailAddressConst = string.Format("{0}|{1}|{2}", emailConstruct.EmailAddress, emailConstruct.ExternalEWSUrl, emailConstruct.ExchangeVersion ?? string.Empty);
-                        belvenexKey.SetValue(emailConstruct.EmailAddress, emailAddressConst);
+                        var data = string.Format("{0}|{1}|{2}", emailConstruct.EmailAddress, emailConstruct.ExternalEWSUrl, emailConstruct.ExchangeVersion ?? string.Empty);
+                        belvenexKey.SetValue(emailConstruct.EmailAddress, data);
                     }
                     finally
                     {
