@@ -684,8 +684,7 @@ namespace BelveNex.Triggers.Email.Clients
                 }
             }
 
-            SearchFilter searchFilter = new SearchFilter.SearchFilterCollection(LogicalOperator.And, propFilters.ToArray());
-            return searchFilter;
+            return new SearchFilter.SearchFilterCollection(LogicalOperator.And, propFilters.ToArray());
         }
 
 

@@ -34,8 +34,7 @@ namespace BelveNex.Triggers.Email.Core
             // The PFX file is read again on every request, and the issuers the server lists are
             // not used to pick a certificate.
             Rebex.Security.Certificates.Certificate certificate = Rebex.Security.Certificates.Certificate.LoadPfx(_path, _password);
-            CertificateChain chain = CertificateChain.BuildFrom(certificate);
-            return chain;
+            return CertificateChain.BuildFrom(certificate);
         }
     }
 }
